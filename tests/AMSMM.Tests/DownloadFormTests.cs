@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+namespace AMSMM.Tests
+{
+    // Each test runs the built AMSMM.exe under mono in a game folder of its own and writes the command lines
+    // to its input, as a user of the README's start does; windows are found and clicked with xdotool.
+    public class DownloadFormTests : IDisposable
+    {
+        private static readonly string buildFolder = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string root = Path.Combine(Path.GetTempPath(), "amsmm-" + Guid.NewGuid().ToString("N"));
+        private readonly string game;
+        private readonly List<IDisposable> helpers = new List<IDisposable>();
+        private Process app;
+
+        public DownloadFormTests()
+        {
+            game = Path.Combine(root, "game");
+            Directory.CreateDirectory(Path.Combine(game, "Packages"));
+            foreach (string file in Directory.GetFiles(buildFolder, "*.dll").Concat(Directory.GetFiles(buildFolder, "AMSMM.exe*")))
+            {
+                File.Copy(file, Path.Combine(game, Path.GetFileName(file)));
+            }
+            File.Copy(Path.Combine(buildFolder, "Packages", "installLog.xml"), LogPath);
+        }
+
+        public void Dispose()
+        {
+            if (app != null && !app.HasExited)
+            {
+                app.Kill();
+                app.WaitForExit();
+            }
+            helpers.ForEach(helper => helper.Dispose());
+            Directory.Delete(root, true);
+        }
+
+        private string LogPath => Path.Combine(game, "Packages", "installLog.xml");
+
+        private string Game(string path) => Path.Combine(game, path);
+
+        private void Start(params string[] lines)
+        {
+            var info = new ProcessStartInfo("mono", "AMSMM.exe") { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["PATH"] = Path.Combine(FindRepository(), "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            app = Process.Start(info);
+            foreach (string line in lines)
+            {
+                app.StandardInput.WriteLine(line);
+            }
+        }
+
+        private void EndInput()
+        {
+            app.StandardInput.Close();
+            Assert.True(app.WaitForExit(30000), "the start did not end");
+            Assert.Equal(0, app.ExitCode);
+        }
+
+        private void Run(params string[] lines)
+        {
+            Start(lines);
+            EndInput();
+        }
+
+        private static string FindRepository()
+        {
+            string folder = buildFolder;
+            while (!Directory.Exists(Path.Combine(folder, "stubs")))
+            {
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            }
+            return folder;
+        }
+
+        private void MakeZip(string path, params string[] entries)
+        {
+            using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (string entry in entries)
+                {
+                    using (var writer = new StreamWriter(archive.CreateEntry(entry).Open()))
+                    {
+                        writer.Write(entry);
+                    }
+                }
+            }
+        }
+
+        private string CarZip() { string path = Game("Packages/car.zip"); MakeZip(path, "readme.txt", "GameData/Vehicles/Car1/car.veh", "MyMod/Sounds/eng/e.wav", "Other/x.dds"); return path; }
+
+        private static readonly string[] carFiles = { "GameData/Vehicles/Car1/car.veh", "GameData/Sounds/eng/e.wav", "GameData/Vehicles/Other/x.dds" };
+
+        private static readonly string[] trackFiles = { "rFm/Series.rfm", "GameData/Locations/T1/t.gdb" };
+
+        private string[] LoggedFiles(string archiveName)
+        {
+            XElement log = XElement.Load(LogPath);
+            string modKey = log.Element("modsLog").Elements().Single(mod => mod.Value == archiveName).Attribute("modKey").Value;
+            return log.Element("filesLog").Elements().Where(file => file.Attribute("modKey").Value == modKey).Select(file => file.Value.Replace('\\', '/')).ToArray();
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = xdotool.StandardOutput.ReadToEnd();
+            xdotool.WaitForExit();
+            return output.Trim();
+        }
+
+        private static string WaitForWindow(string name)
+        {
+            for (int tries = 0; tries < 300; tries++)
+            {
+                string windows = Xdotool("search --onlyvisible --name \"" + name + "\"");
+                if (windows != "")
+                {
+                    return windows.Split('\n')[0];
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no window " + name);
+        }
+
+        private static void Click(string window, int x, int y) => Xdotool("mousemove --window " + window + " " + x + " " + y + " click 1");
+
+        private static int[] WindowPosition(string window)
+        {
+            string[] lines = Xdotool("getwindowgeometry --shell " + window).Split('\n');
+            return new[] { "X=", "Y=" }.Select(key => int.Parse(lines.First(line => line.StartsWith(key)).Substring(2))).ToArray();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // Answers each request with the headers of a 1 MB package and its first 20 kB, then holds the connection open.
+        private string HoldingDownloadLink()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            helpers.Add(new Disposer(listener.Stop));
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        helpers.Add(client);
+                        NetworkStream stream = client.GetStream();
+                        stream.Read(new byte[4096], 0, 4096);
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000000\r\nContent-Disposition: attachment; filename=\"held.zip\"\r\n\r\n");
+                        stream.Write(head, 0, head.Length);
+                        stream.Write(new byte[20000], 0, 20000);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/held.zip";
+        }
+
+        private class Disposer : IDisposable
+        {
+            private readonly Action action;
+            public Disposer(Action action) { this.action = action; }
+            public void Dispose() => action();
+        }
+
+        [Fact]
+        public void UninstallOfAModTheLogDoesNotHoldEndsAndLeavesTheLog()
+        {
+            string log = File.ReadAllText(LogPath);
+            Start("Uninstall|Unknown Mod|unknown.zip");
+            WaitForWindow("^Uninstalling...$");
+            EndInput();
+            Assert.Equal(log, File.ReadAllText(LogPath));
+        }
+
+    }
+}
