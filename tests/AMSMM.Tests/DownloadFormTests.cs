@@ -193,5 +193,51 @@ namespace AMSMM.Tests
             Assert.Equal(log, File.ReadAllText(LogPath));
         }
 
+        [Fact]
+        public void ZipInstallSkipsKeepsCutsAndDefaultsPathsAndLogsEachFile()
+        {
+            CarZip();
+            Run("Install|Car Mod|car.zip|car");
+            Assert.Equal(carFiles.Select(Game), LoggedFiles("car.zip"));
+            Assert.All(carFiles.Select(Game), file => Assert.True(File.Exists(file), file));
+            Assert.False(File.Exists(Game("GameData/Vehicles/readme.txt")));
+        }
+
+        [Fact]
+        public void RarInstallFollowsTheSameRules()
+        {
+            File.Copy(Path.Combine(buildFolder, "track.rar"), Game("Packages/track.rar"));
+            Run("Install|Track Mod|track.rar|track");
+            Assert.Equal(trackFiles.Select(Game), LoggedFiles("track.rar"));
+            Assert.Equal("track", File.ReadAllText(Game("GameData/Locations/T1/t.gdb")));
+            Assert.False(File.Exists(Game("GameData/Locations/notes.txt")));
+        }
+
+        [Fact]
+        public void UninstallDeletesTheModsFilesFoldersAndLogEntriesAndKeepsAnotherMod()
+        {
+            CarZip();
+            File.Copy(Path.Combine(buildFolder, "track.rar"), Game("Packages/track.rar"));
+            Run("Install|Car Mod|car.zip|car", "Install|Track Mod|track.rar|track", "Uninstall|Car Mod|car.zip");
+            Assert.All(carFiles.Select(Game), file => Assert.False(File.Exists(file), file));
+            Assert.False(Directory.Exists(Game("GameData/Vehicles/Car1")));
+            Assert.All(trackFiles.Select(Game), file => Assert.True(File.Exists(file), file));
+            XElement log = XElement.Load(LogPath);
+            Assert.Equal(new[] { "track.rar" }, log.Element("modsLog").Elements().Select(mod => mod.Value));
+            Assert.Equal(trackFiles.Select(Game), log.Element("filesLog").Elements().Select(file => file.Value.Replace('\\', '/')));
+        }
+
+        [Fact]
+        public void AnEntryClimbingOutOfTheGameFolderIsRefusedWithAMessage()
+        {
+            MakeZip(Game("Packages/bad.zip"), "GameData/../../x.dds");
+            Start("Install|Bad Mod|bad.zip|car");
+            Click(WaitForWindow("^OK$"), 5, 5);
+            EndInput();
+            Assert.False(File.Exists(Path.Combine(root, "x.dds")));
+            Assert.Empty(Directory.GetFiles(root, "x.dds", SearchOption.AllDirectories));
+            Assert.Empty(XElement.Load(LogPath).Element("filesLog").Elements());
+        }
+
     }
 }
