@@ -239,5 +239,49 @@ namespace AMSMM.Tests
             Assert.Empty(XElement.Load(LogPath).Element("filesLog").Elements());
         }
 
+        [Fact]
+        public void AMissingPackageIsDownloadedUnderTheHeadersNameAndInstalled()
+        {
+            string hosted = Path.Combine(root, "host");
+            Directory.CreateDirectory(hosted);
+            int port = FreePort();
+            var host = Process.Start(new ProcessStartInfo("python3", Path.Combine(FindRepository(), "stubs", "modhost.py") + " " + port + " " + hosted) { UseShellExecute = false });
+            helpers.Add(new Disposer(host.Kill));
+            MakeZip(Path.Combine(hosted, "car.zip"), "GameData/Vehicles/Car1/car.veh");
+            for (int tries = 0; tries < 100; tries++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            Run("Install|Car Mod|car.zip|car|http://127.0.0.1:" + port + "/car.zip");
+            Assert.True(File.Exists(Game("Packages/car.zip")));
+            Assert.Equal("GameData/Vehicles/Car1/car.veh", File.ReadAllText(Game("GameData/Vehicles/Car1/car.veh")));
+        }
+
+        [Fact]
+        public void TheXButtonCancelsADownloadAndDeletesThePartialFileWhileTheStartLivesOn()
+        {
+            Start("Install|Held Mod|held.zip|car|" + HoldingDownloadLink());
+            string window = WaitForWindow("Download Manager");
+            for (int tries = 0; tries < 100 && !File.Exists(Game("Packages/held.zip")); tries++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(Game("Packages/held.zip")));
+            Click(window, 10, 10);
+            string ok = WaitForWindow("^OK$");
+            Assert.False(File.Exists(Game("Packages/held.zip")));
+            Assert.False(app.HasExited);
+            Click(ok, 5, 5);
+            EndInput();
+        }
+
     }
 }
