@@ -283,5 +283,16 @@ namespace AMSMM.Tests
             EndInput();
         }
 
+        [Fact]
+        public void DraggingTheTitleMovesTheWindow()
+        {
+            Start("Install|Held Mod|held.zip|car|" + HoldingDownloadLink());
+            string window = WaitForWindow("Download Manager");
+            int[] before = WindowPosition(window);
+            Xdotool("mousemove --window " + window + " 200 15 mousedown 1 sleep 0.3 mousemove_relative 60 40 sleep 0.3 mouseup 1 sleep 0.3");
+            int[] after = WindowPosition(window);
+            Assert.InRange(after[0] - before[0], 55, 65);
+            Assert.InRange(after[1] - before[1], 35, 45);
+        }
     }
 }
