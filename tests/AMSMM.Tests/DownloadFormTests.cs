@@ -114,23 +114,19 @@ namespace AMSMM.Tests
         private static string Xdotool(string arguments)
         {
             var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = xdotool.StandardOutput.ReadToEnd();
-            xdotool.WaitForExit();
-            return output.Trim();
+            if (!xdotool.WaitForExit(30000))
+            {
+                xdotool.Kill();
+            }
+            return xdotool.StandardOutput.ReadToEnd().Trim();
         }
 
+        // One waiting xdotool, not one a try: an X server here now and then refuses a connection made while another opens.
         private static string WaitForWindow(string name)
         {
-            for (int tries = 0; tries < 300; tries++)
-            {
-                string windows = Xdotool("search --onlyvisible --name \"" + name + "\"");
-                if (windows != "")
-                {
-                    return windows.Split('\n')[0];
-                }
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("no window " + name);
+            string windows = Xdotool("search --sync --onlyvisible --name \"" + name + "\"");
+            Assert.True(windows != "", "no window " + name);
+            return windows.Split('\n')[0];
         }
 
         private static void Click(string window, int x, int y) => Xdotool("mousemove --window " + window + " " + x + " " + y + " click 1");
