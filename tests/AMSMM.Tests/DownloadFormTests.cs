@@ -18,6 +18,7 @@ namespace AMSMM.Tests
     public class DownloadFormTests : IDisposable
     {
         private static readonly string buildFolder = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string stubs = Path.Combine(FindRepository(), "stubs");
         private readonly string root = Path.Combine(Path.GetTempPath(), "amsmm-" + Guid.NewGuid().ToString("N"));
         private readonly string game;
         private readonly List<IDisposable> helpers = new List<IDisposable>();
@@ -53,7 +54,7 @@ namespace AMSMM.Tests
         {
             var info = new ProcessStartInfo("mono", "AMSMM.exe") { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["PATH"] = Path.Combine(FindRepository(), "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             app = Process.Start(info);
             foreach (string line in lines)
             {
@@ -98,7 +99,7 @@ namespace AMSMM.Tests
             }
         }
 
-        private string CarZip() { string path = Game("Packages/car.zip"); MakeZip(path, "readme.txt", "GameData/Vehicles/Car1/car.veh", "MyMod/Sounds/eng/e.wav", "Other/x.dds"); return path; }
+        private void CarZip() => MakeZip(Game("Packages/car.zip"), "readme.txt", "GameData/Vehicles/Car1/car.veh", "MyMod/Sounds/eng/e.wav", "Other/x.dds");
 
         private static readonly string[] carFiles = { "GameData/Vehicles/Car1/car.veh", "GameData/Sounds/eng/e.wav", "GameData/Vehicles/Other/x.dds" };
 
@@ -241,7 +242,7 @@ namespace AMSMM.Tests
             string hosted = Path.Combine(root, "host");
             Directory.CreateDirectory(hosted);
             int port = FreePort();
-            var host = Process.Start(new ProcessStartInfo("python3", Path.Combine(FindRepository(), "stubs", "modhost.py") + " " + port + " " + hosted) { UseShellExecute = false });
+            var host = Process.Start(new ProcessStartInfo("python3", Path.Combine(stubs, "modhost.py") + " " + port + " " + hosted) { UseShellExecute = false });
             helpers.Add(new Disposer(host.Kill));
             MakeZip(Path.Combine(hosted, "car.zip"), "GameData/Vehicles/Car1/car.veh");
             for (int tries = 0; tries < 100; tries++)
