@@ -147,8 +147,13 @@ namespace AMSMM
                     Stream stream = webClient.OpenRead(mod.downloadLink);
 
                     string contentDisposition = webClient.ResponseHeaders["content-disposition"];
-                    ContentDisposition disposition = new ContentDisposition(contentDisposition);
-                    string fileName = Path.GetFileName(disposition.FileName);
+                    stream.Close();
+                    string fileName = mod.fileName;
+                    if (contentDisposition != null)
+                    {
+                        ContentDisposition disposition = new ContentDisposition(contentDisposition);
+                        fileName = Path.GetFileName(disposition.FileName);
+                    }
 
                     webClient.DownloadFileCompleted += (s, e) =>
                      {
@@ -166,7 +171,6 @@ namespace AMSMM
                     Directory.CreateDirectory(Application.StartupPath + @"\Packages");
 
                     webClient.DownloadFileAsync(downloadUri, Application.StartupPath + @"\Packages\" + fileName);
-                    stream.Close();
                 }
             }
             catch (Exception ex)

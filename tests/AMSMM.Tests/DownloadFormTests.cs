@@ -236,13 +236,17 @@ namespace AMSMM.Tests
             Assert.Empty(XElement.Load(LogPath).Element("filesLog").Elements());
         }
 
-        [Fact]
-        public void AMissingPackageIsDownloadedUnderTheHeadersNameAndInstalled()
+        // modhost.py names the package in a Content-Disposition header; Python's plain file server does not.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AMissingPackageIsDownloadedAndInstalled(bool disposition)
         {
             string hosted = Path.Combine(root, "host");
             Directory.CreateDirectory(hosted);
             int port = FreePort();
-            var host = Process.Start(new ProcessStartInfo("python3", Path.Combine(stubs, "modhost.py") + " " + port + " " + hosted) { UseShellExecute = false });
+            string server = disposition ? Path.Combine(stubs, "modhost.py") + " " + port + " " + hosted : "-m http.server --bind 127.0.0.1 --directory " + hosted + " " + port;
+            var host = Process.Start(new ProcessStartInfo("python3", server) { UseShellExecute = false, RedirectStandardError = true });
             helpers.Add(new Disposer(host.Kill));
             MakeZip(Path.Combine(hosted, "car.zip"), "GameData/Vehicles/Car1/car.veh");
             for (int tries = 0; tries < 100; tries++)
