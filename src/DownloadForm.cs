@@ -162,6 +162,11 @@ namespace AMSMM
                              File.Delete(Application.StartupPath + @"\Packages\" + fileName);
                              MessageBox.Show("Download has been cancelled.");
                          }
+                         else if (e.Error != null)
+                         {
+                             File.Delete(Application.StartupPath + @"\Packages\" + fileName);
+                             MessageBox.Show(e.Error.Message.ToString());
+                         }
                          else
                          {
                              InstallMod(mod);

@@ -147,12 +147,14 @@ namespace AMSMM.Tests
             return port;
         }
 
-        // Answers each request with the headers of a 1 MB package and its first 20 kB, then holds the connection open.
-        private string HoldingDownloadLink()
+        // Answers each request with the headers of a 1 MB package and its first 20 kB, then holds the connection open;
+        // when failing, it answers every request after the first, the download itself, with a server error.
+        private string HoldingDownloadLink(bool failing = false)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             helpers.Add(new Disposer(listener.Stop));
+            int requests = 0;
             new Thread(() =>
             {
                 try
@@ -163,6 +165,12 @@ namespace AMSMM.Tests
                         helpers.Add(client);
                         NetworkStream stream = client.GetStream();
                         stream.Read(new byte[4096], 0, 4096);
+                        if (failing && ++requests > 1)
+                        {
+                            byte[] error = Encoding.ASCII.GetBytes("HTTP/1.1 500 Internal Server Error\r\nContent-Length: 0\r\n\r\n");
+                            stream.Write(error, 0, error.Length);
+                            continue;
+                        }
                         byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000000\r\nContent-Disposition: attachment; filename=\"held.zip\"\r\n\r\n");
                         stream.Write(head, 0, head.Length);
                         stream.Write(new byte[20000], 0, 20000);
@@ -281,6 +289,19 @@ namespace AMSMM.Tests
             Assert.False(File.Exists(Game("Packages/held.zip")));
             Assert.False(app.HasExited);
             Click(ok, 5, 5);
+            EndInput();
+        }
+
+        [Fact]
+        public void ADownloadTheServerFailsIsShownDeletedAndNotInstalled()
+        {
+            Start("Install|Held Mod|held.zip|car|" + HoldingDownloadLink(true));
+            string window = WaitForWindow("Download Manager");
+            string ok = WaitForWindow("^OK$");
+            Assert.False(File.Exists(Game("Packages/held.zip")));
+            Assert.Empty(XElement.Load(LogPath).Element("modsLog").Elements());
+            Click(ok, 5, 5);
+            Click(window, 10, 10);
             EndInput();
         }
 
