@@ -108,9 +108,9 @@ namespace AMSMM
             var currentTime = DateTime.Now;
             var timeSpan = currentTime - lastUpdate;
             var updateBytes = bytes - lastBytes;
-            if (timeSpan.Seconds != 0)
+            if (timeSpan.TotalSeconds >= 1)
             {
-                var bytesPerSecond = updateBytes / timeSpan.Seconds;
+                var bytesPerSecond = (long)(updateBytes / timeSpan.TotalSeconds);
                 float kBytesPerSecond = bytesPerSecond / 1000;
                 if (kBytesPerSecond < 1000)
                 {
@@ -192,6 +192,7 @@ namespace AMSMM
             string destination = "";
             int fileCount = 0;
             int fileCurrent = 0;
+            bool installed = true;
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.FileName = "7z.exe";
@@ -299,6 +300,7 @@ namespace AMSMM
                             catch (Exception ex)
                             {
                                 MessageBox.Show(ex.Message.ToString());
+                                installed = false;
                                 break;
                             }
                         }
@@ -399,6 +401,7 @@ namespace AMSMM
                             catch (Exception ex)
                             {
                                 MessageBox.Show(ex.Message.ToString());
+                                installed = false;
                                 break;
                             }
                         }
@@ -406,7 +409,7 @@ namespace AMSMM
                 }
             }
 
-            mod.isInstalled = true;
+            mod.isInstalled = installed;
             await System.Threading.Tasks.Task.Delay(600);
             this.Invoke(new MethodInvoker(() =>
             {
