@@ -106,9 +106,9 @@ namespace AMSMM
             this.topLabel.TabIndex = 2;
             this.topLabel.Text = "Downloading...";
             this.topLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.topLabel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.ProjectLabel_MouseDown);
-            this.topLabel.MouseMove += new System.Windows.Forms.MouseEventHandler(this.ProjectLabel_MouseMove);
-            this.topLabel.MouseUp += new System.Windows.Forms.MouseEventHandler(this.ProjectLabel_MouseUp);
+            this.topLabel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.topLabel_MouseDown);
+            this.topLabel.MouseMove += new System.Windows.Forms.MouseEventHandler(this.topLabel_MouseMove);
+            this.topLabel.MouseUp += new System.Windows.Forms.MouseEventHandler(this.topLabel_MouseUp);
             // 
             // downloadProgressBar
             // 

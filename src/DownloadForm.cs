@@ -57,7 +57,7 @@ namespace AMSMM
             });
             t.Start();
         }
-        private void ProjectLabel_MouseDown(object sender, MouseEventArgs e)
+        private void topLabel_MouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
@@ -67,7 +67,7 @@ namespace AMSMM
                 isMouseDown = true;
             }
         }
-        private void ProjectLabel_MouseMove(object sender, MouseEventArgs e)
+        private void topLabel_MouseMove(object sender, MouseEventArgs e)
         {
             if (isMouseDown)
             {
@@ -77,7 +77,7 @@ namespace AMSMM
             }
         }
 
-        private void ProjectLabel_MouseUp(object sender, MouseEventArgs e)
+        private void topLabel_MouseUp(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
