@@ -165,7 +165,7 @@ namespace AMSMM
                          else if (e.Error != null)
                          {
                              File.Delete(Application.StartupPath + @"\Packages\" + fileName);
-                             MessageBox.Show(e.Error.Message.ToString());
+                             MessageBox.Show(e.Error.Message);
                          }
                          else
                          {
@@ -180,7 +180,7 @@ namespace AMSMM
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
         }
         private async void InstallMod(Mod mod)
@@ -299,7 +299,7 @@ namespace AMSMM
                             }
                             catch (Exception ex)
                             {
-                                MessageBox.Show(ex.Message.ToString());
+                                MessageBox.Show(ex.Message);
                                 installed = false;
                                 break;
                             }
@@ -400,7 +400,7 @@ namespace AMSMM
                             }
                             catch (Exception ex)
                             {
-                                MessageBox.Show(ex.Message.ToString());
+                                MessageBox.Show(ex.Message);
                                 installed = false;
                                 break;
                             }
@@ -471,7 +471,7 @@ namespace AMSMM
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
             await System.Threading.Tasks.Task.Delay(600);
             this.Invoke(new MethodInvoker(() =>
